@@ -122,7 +122,7 @@ public class InstallerCustomActions : Installer
       InitLogger();
       log?.Info("Uninstall started");
       log?.Info($"Deleting registry entries{GetTargetRegistryPath(false)} {GetTargetRegistryPath(true)}");
-      CRegUtils.RegDelSubKeyTree(HKMODE.HKCU, GetTargetRegistryPath(false), log);
+      CRegUtils.RegDelSubKeyTree(HKMODE.HKU, GetTargetRegistryPath(false), log);
       CRegUtils.RegDelSubKeyTree(HKMODE.HKLM, GetTargetRegistryPath(true), log);
       UninstallQuickSupport.UnInstallApplication(Context?.Parameters["targetdir"], _installForAllUsers, log);
       base.Uninstall(savedState);
@@ -318,7 +318,7 @@ public class InstallerCustomActions : Installer
           return false;
         }
 
-        WriteIfPresent(registryKey, parsedData, REG_QUICK_SUPPORT_TOKEN, "QuickSupportTokn");
+        WriteIfPresent(registryKey, parsedData, REG_QUICK_SUPPORT_TOKEN, REG_QUICK_SUPPORT_TOKEN);
         WriteIfPresent(registryKey, parsedData, REG_WEB_SERVER, REG_WEB_SERVER);
         WriteIfPresent(registryKey, parsedData, REG_DC, REG_DC);
         WriteIfPresent(registryKey, parsedData, REG_PATH_FOR_QUICK_SUPPORT, REG_PATH_FOR_QUICK_SUPPORT);
@@ -371,7 +371,7 @@ public class InstallerCustomActions : Installer
         }
         else
         {
-          shortcutDir = CRegUtils.RegReadKey(HKMODE.HKCU, Utils.GetCurrentSID(log) + "\\Software\\Microsoft\\Windows\\CurrentVersion\\Explorer\\Shell Folders", "Desktop", log);
+          shortcutDir = CRegUtils.RegReadKey(HKMODE.HKU, Utils.GetCurrentSID(log) + "\\Software\\Microsoft\\Windows\\CurrentVersion\\Explorer\\Shell Folders", "Desktop", log);
           if (string.IsNullOrEmpty(shortcutDir)) { shortcutDir = Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory); }
           log?.Debug($"Creating shortcut for current user. Desktop path: {shortcutDir}");
         }
@@ -466,7 +466,7 @@ public class InstallerCustomActions : Installer
           return false;
         }
 
-        bool returnValue = CRegUtils.RegCheckPathExists(installForAllUsers ? HKMODE.HKLM : HKMODE.HKCU, registryPath, log);
+        bool returnValue = CRegUtils.RegCheckPathExists(installForAllUsers ? HKMODE.HKLM : HKMODE.HKU, registryPath, log);
         log?.Debug($"Registry check for {(installForAllUsers ? "all users" : "current user")}: {registryPath} - Exists: {returnValue}");
         return returnValue;
       }
