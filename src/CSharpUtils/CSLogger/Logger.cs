@@ -161,9 +161,7 @@ namespace CSharpUtils.CSLogger
         {
             string textForLog;
             string dt = System.DateTime.Now.ToString(datetimeFormat);
-            // The hh format is a 12-hour clock with no AM/PM marker, so 01:00 and 13:00 log
-            // identically.
-            string tm = System.DateTime.Now.ToString("hh:mm:ss:ffff");
+            string tm = System.DateTime.Now.ToString("HH:mm:ss:ffff");
             string proCId = System.Diagnostics.Process.GetCurrentProcess().Id.ToString();
             switch (level)
             {

@@ -208,8 +208,7 @@ namespace CSharpUtils.RegUtils
                 {
                     if (key != null)
                     {
-                        // The returned handle is not disposed here.
-                        key.CreateSubKey(folder_name);
+                        key.CreateSubKey(folder_name)?.Dispose();
                         b_ret = true;
                     }
                 }

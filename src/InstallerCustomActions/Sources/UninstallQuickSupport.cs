@@ -151,6 +151,7 @@ namespace InstallerCustomActions.Sources
             };
             bRetVal = process.Start();
             process.WaitForExit();
+            process.Dispose();
             if (log != null) { log.Trace($"Launching connect - path:{connectFullPath} - cmd_line:{cmdLine} - status:{bRetVal}"); }
           }
         }
