@@ -56,7 +56,7 @@ public class InstallerCustomActions : Installer
 
       InitLogger();
       log?.Info($"Install started. InstallForAllUsers = {_installForAllUsers}");
-      if (CheckIfQuicksupportIsNotInstalledAndProceed())
+      if (CheckIfQuicksupportIsAlreadyInstalled())
       {
         log?.Info("Installation aborted: QuickSupport is already installed");
         throw new System.Configuration.Install.InstallException("Evdeza Assist QuickSupport is already installed. Please uninstall the existing installation before proceeding.");
@@ -426,7 +426,7 @@ public class InstallerCustomActions : Installer
       registryKey.SetValue(registryValueName, stringValue, RegistryValueKind.String);
     }
 
-    public bool CheckIfQuicksupportIsNotInstalledAndProceed()
+    public bool CheckIfQuicksupportIsAlreadyInstalled()
     {
       bool isInstalled = false;
       try
@@ -451,7 +451,7 @@ public class InstallerCustomActions : Installer
       }
       catch (Exception ex)
       {
-        log?.Fatal($"Exception in CheckIfQuicksupportIsNotInstalledAndProceed msg:{ex.Message} - exc:{ex.ToString()} - inn_exc:{(ex.InnerException == null ? "NULL" : ex.InnerException.ToString())}");
+        log?.Fatal($"Exception in CheckIfQuicksupportIsAlreadyInstalled msg:{ex.Message} - exc:{ex.ToString()} - inn_exc:{(ex.InnerException == null ? "NULL" : ex.InnerException.ToString())}");
       }
       return isInstalled;
     }
