@@ -16,11 +16,6 @@ namespace CSharpUtils.CSLogger
     [ComVisible(false)]
     public class Logger : ILogger
     {
-        /// <summary>
-        /// These values are sequential from 0, not distinct bits, so combining them with | does not
-        /// form a usable flag set.
-        /// </summary>
-        [Flags]
         private enum LogLevel
         {
             TRACE,
@@ -162,28 +157,28 @@ namespace CSharpUtils.CSLogger
             string textForLog;
             string dt = System.DateTime.Now.ToString(datetimeFormat);
             string tm = System.DateTime.Now.ToString("HH:mm:ss:ffff");
-            string proCId = System.Diagnostics.Process.GetCurrentProcess().Id.ToString();
+            string processId = System.Diagnostics.Process.GetCurrentProcess().Id.ToString();
             switch (level)
             {
                 case LogLevel.TRACE:
-                    textForLog = proCId + " " + dt + " " + tm + " [TRACE]\t";
+                    textForLog = processId + " " + dt + " " + tm + " [TRACE]\t";
                     break;
                 case LogLevel.INFO:
-                    textForLog = proCId + " " + dt + " " + tm + " [INFO]\t";
+                    textForLog = processId + " " + dt + " " + tm + " [INFO]\t";
                     break;
                 case LogLevel.DEBUG:
-                    textForLog = proCId + " " + dt + " " + tm + " [DEBUG]\t";
+                    textForLog = processId + " " + dt + " " + tm + " [DEBUG]\t";
                     break;
                 case LogLevel.WARNING:
                     // WARNING has no trailing tab, so its message starts right after the bracket,
                     // unlike the other levels.
-                    textForLog = proCId + " " + dt + " " + tm + " [WARNING]";
+                    textForLog = processId + " " + dt + " " + tm + " [WARNING]";
                     break;
                 case LogLevel.ERROR:
-                    textForLog = proCId + " " + dt + " " + tm + " [ERROR]\t";
+                    textForLog = processId + " " + dt + " " + tm + " [ERROR]\t";
                     break;
                 case LogLevel.FATAL:
-                    textForLog = proCId + " " + dt + " " + tm + " [FATAL]\t";
+                    textForLog = processId + " " + dt + " " + tm + " [FATAL]\t";
                     break;
                 default:
                     textForLog = dt + " " + tm;
