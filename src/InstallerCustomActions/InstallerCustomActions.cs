@@ -431,7 +431,7 @@ public class InstallerCustomActions : Installer
       bool isInstalled = false;
       try
       {
-        isInstalled = CheckIfQuicksupportInstalledInMode(!this._installForAllUsers);
+        isInstalled = CheckIfQuicksupportInstalledInMode(!_installForAllUsers);
 
         if (isInstalled)
         {

@@ -212,7 +212,7 @@ namespace CSharpUtils.RegUtils
                         b_ret = true;
                     }
                 }
-                logger_handle?.Debug(string.Format("{0}\\{1}\\{2} res: {3}", hk_mode.ToString(), reg_path.ToString(), folder_name, b_ret));
+                logger_handle?.Debug(string.Format("{0}\\{1}\\{2} res: {3}", hk_mode.ToString(), reg_path, folder_name, b_ret));
             }
             catch (Exception ex)
             {
@@ -239,7 +239,7 @@ namespace CSharpUtils.RegUtils
                         b_ret = true;
                     }
                 }
-                logger_handle?.Debug(string.Format("{0}\\{1}\\{2} val: {3} res: {4}", hk_mode.ToString(), reg_path.ToString(), key_name, key_value, b_ret));
+                logger_handle?.Debug(string.Format("{0}\\{1}\\{2} val: {3} res: {4}", hk_mode.ToString(), reg_path, key_name, key_value, b_ret));
             }
             catch (Exception ex)
             {
@@ -266,7 +266,7 @@ namespace CSharpUtils.RegUtils
                         b_ret = true;
                     }
                 }
-                logger_handle?.Debug(string.Format("{0}\\{1}\\{2} val: {3} res:{4}", hk_mode.ToString(), reg_path.ToString(), key_name, key_value, b_ret));
+                logger_handle?.Debug(string.Format("{0}\\{1}\\{2} val: {3} res:{4}", hk_mode.ToString(), reg_path, key_name, key_value, b_ret));
             }
             catch (Exception ex)
             {
