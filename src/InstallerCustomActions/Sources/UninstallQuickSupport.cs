@@ -54,7 +54,7 @@ namespace InstallerCustomActions.Sources
         bool isCurAppAdmin = IsCurrentProcessAdmin(log);
         var targetDirPathForRemote = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFilesX86), "EvdezaMeeting");
 
-        if (!Utils.IsRemoteSupportInstalled(log) & isCurAppAdmin)
+        if (!Utils.IsRemoteSupportInstalled(log) && isCurAppAdmin)
         {
           if (log != null) { log.Trace($"Proceeding to clean remote support files for the sessions taken via customer plugin"); }
           LaunchConnectToUninstall("-UNINSTALL REMOTE_PRINTER", log);
@@ -114,14 +114,11 @@ namespace InstallerCustomActions.Sources
 
         string location = Path.GetDirectoryName(Process.GetCurrentProcess().MainModule.FileName);
 
-        string pdAppDataPath = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData);
-        string ldAppDataPath = Utils.GetLocalAppDataPath(log);
-
         string well_known_path_1 = Path.Combine(location, Globals.CONNECT_EXE_NAME);
 
         if (File.Exists(well_known_path_1))
         {
-          connectFullPath = Path.Combine(location, Globals.CONNECT_EXE_NAME);
+          connectFullPath = well_known_path_1;
           bRetVal = true;
         }
         else
